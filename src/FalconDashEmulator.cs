@@ -169,16 +169,15 @@ namespace Solrotro.DashEmulator
             while (true)
             {
 
-                try
+                IEnumerable<APIInfo> l = APIFactory.GetAPIinfo();
+
+                foreach (APIInfo info in l)
                 {
+                    if (string.IsNullOrWhiteSpace(info.Filename))
+                        continue;
 
-                    IEnumerable<APIInfo> l = APIFactory.GetAPIinfo();
-
-                    foreach (APIInfo info in l)
+                    try
                     {
-                        if (string.IsNullOrWhiteSpace(info.Filename))
-                            continue;
-
                         using (API api = APIFactory.GetAPI(info.Filename))
                         {
                             using (Device device = api.GetDevice(""))
@@ -190,13 +189,13 @@ namespace Solrotro.DashEmulator
                             }
                         }
                     }
-                }
-                catch (Exception ex)
-                {
-                    if (_connected)
+                    catch (Exception ex)
                     {
-                        LogTextBox += "MainLoop Exception\n" + ex.Message + "\n";
-                        _connected = false;
+                        if (_connected)
+                        {
+                            LogTextBox += "MainLoop Exception\n" + ex.Message + "\n";
+                            _connected = false;
+                        }
                     }
                 }
 
@@ -268,9 +267,8 @@ namespace Solrotro.DashEmulator
             {
                 try
                 {
-                    // Only one command is sent per pass, in this order of priority. Cancel is not
-                    // checked here, so a Cancel press alone still sends the null code.
-                    if (!_cruiseEnable.HasValue && !_tapDown.HasValue && !_tapUp.HasValue && !_resume.HasValue)
+                    // Only one command is sent per pass, in this order of priority.
+                    if (!_cruiseEnable.HasValue && !_tapDown.HasValue && !_tapUp.HasValue && !_resume.HasValue && !_cancel.HasValue)
                     {
                         SendButtonPress(channel, SCINP.SCINP_SW_NULL);
                     }
@@ -280,6 +278,11 @@ namespace Solrotro.DashEmulator
                         _cruiseEnable = null;
                         SendButtonPress(channel, command);
 
+                    }
+                    else if (_cancel.HasValue)
+                    {
+                        _cancel = null;
+                        SendButtonPress(channel, SCINP.SCINP_SW_CANCEL);
                     }
                     else if (_resume.HasValue)
                     {
@@ -382,9 +385,9 @@ namespace Solrotro.DashEmulator
 
                         // Quarter-rpm counts. For example, raw 12000 gives 3000 rpm, shown as 3.0.
                         KRpm = ((float)rpm / 4) / 1000f;
-                        // Equal to raw * 2, so raw 50 gives 100. This scale differs from the one
-                        // used when 0x15F frames are present.
-                        Vkph = ((float)speed * 1f / 512f) * 1024f;
+                        // Equal to raw / 128, so raw 12800 gives 100 km/h, the same scale as when
+                        // 0x15F frames are present.
+                        Vkph = ((float)speed * 1f / 512f) * 4f;
                     }
                     else
                     {
