@@ -71,15 +71,13 @@ namespace Solrotro.DashEmulator.Tests
                 "00 00 02 07 11 11 11 11",
                 "00 00 01 5F 00 00 00 00 00 00 E9 C4",
                 "00 00 02 07 11 11 00 19 00 00 00 00");
-            FalconDashEmulator emulator = FalconDashEmulator.Create();
+            FalconDashEmulator emulator = Start(bus);
             var changes = new List<string>();
             emulator.PropertyChanged += (sender, e) =>
             {
                 if (e.PropertyName == "KRpm" || e.PropertyName == "Vkph")
                     changes.Add(FormattableString.Invariant($"{e.PropertyName} {(e.PropertyName == "KRpm" ? emulator.KRpm : emulator.Vkph)}"));
             };
-            Environment.SetEnvironmentVariable("J2534_DRIVERS", bus);
-            emulator.Start();
 
             WaitFor(() => changes.Contains("Vkph 50"));
             Assert.Equal(new[] { "KRpm 3.75", "Vkph 100", "KRpm 5", "Vkph 50" }, changes);
