@@ -80,12 +80,13 @@ namespace SAE.J2534
     public class Channel : IDisposable
     {
         private readonly string _filename;
+        private readonly StreamReader _bus;
         private readonly List<byte[]> _passPatterns = new List<byte[]>();
-        private int _nextLine;
 
         internal Channel(string filename)
         {
             _filename = filename;
+            _bus = new StreamReader(new FileStream(filename, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete));
         }
 
         public void StartMsgFilter(MessageFilter filter)
@@ -101,16 +102,12 @@ namespace SAE.J2534
         {
             var messages = new List<Message>();
             Stopwatch stopwatch = Stopwatch.StartNew();
+            string line;
             while (true)
             {
-                string[] lines;
-                using (var reader = new StreamReader(new FileStream(_filename, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete)))
+                while (messages.Count < numMsgs && (line = _bus.ReadLine()) != null)
                 {
-                    lines = reader.ReadToEnd().Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
-                }
-                for (; _nextLine < lines.Length && messages.Count < numMsgs; _nextLine++)
-                {
-                    byte[] data = lines[_nextLine].Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)
+                    byte[] data = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)
                         .Select(hex => Convert.ToByte(hex, 16)).ToArray();
                     if (_passPatterns.Any(pattern => data.Take(pattern.Length).SequenceEqual(pattern)))
                         messages.Add(new Message(data));
@@ -128,6 +125,7 @@ namespace SAE.J2534
 
         public void Dispose()
         {
+            _bus.Dispose();
         }
     }
 }
