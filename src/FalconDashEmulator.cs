@@ -213,8 +213,11 @@ namespace Solrotro.DashEmulator
 
             while (true)
             {
-                // The 500 ms read timeout keeps CheckButtons running even when the bus is quiet.
-                GetMessageResults messages = channel.GetMessages(1, 500);
+                // Takes up to 200 frames waiting since the last button press. The 500 ms read
+                // timeout when none is waiting keeps CheckButtons running when the bus is quiet.
+                GetMessageResults messages = channel.GetMessages(200, 0);
+                if (messages.Messages.Length == 0)
+                    messages = channel.GetMessages(1, 500);
 
                 foreach (Message message in messages.Messages)
                 {

@@ -73,14 +73,19 @@ namespace Solrotro.DashEmulator.Tests
                 "00 00 02 07 11 11 00 19 00 00 00 00");
             FalconDashEmulator emulator = Start(bus);
             var changes = new List<string>();
+            int framesSentBeforeLastDecoded = -1;
             emulator.PropertyChanged += (sender, e) =>
             {
                 if (e.PropertyName == "KRpm" || e.PropertyName == "Vkph")
                     changes.Add(FormattableString.Invariant($"{e.PropertyName} {(e.PropertyName == "KRpm" ? emulator.KRpm : emulator.Vkph)}"));
+                if (e.PropertyName == "Vkph" && emulator.Vkph == 50)
+                    framesSentBeforeLastDecoded = Sent(bus).Length;
             };
 
             WaitFor(() => changes.Contains("Vkph 50"));
             Assert.Equal(new[] { "KRpm 3.75", "Vkph 100", "KRpm 5", "Vkph 50" }, changes);
+            // Frames already waiting are all decoded before the first half-second button press.
+            Assert.Equal(0, framesSentBeforeLastDecoded);
         }
 
         [Fact]
