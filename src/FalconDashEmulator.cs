@@ -169,9 +169,7 @@ namespace Solrotro.DashEmulator
             while (true)
             {
 
-                IEnumerable<APIInfo> l = APIFactory.GetAPIinfo();
-
-                foreach (APIInfo info in l)
+                foreach (APIInfo info in APIFactory.GetAPIinfo())
                 {
                     if (string.IsNullOrWhiteSpace(info.Filename))
                         continue;
@@ -247,11 +245,11 @@ namespace Solrotro.DashEmulator
 
             try
             {
-                byte scibjs = 16;
+                byte gearLever = 16;
                 List<byte> list = new List<byte>
                 {
                     0x00, 0x00, 0x03, 0xE9, //Gear Lever Header
-                    0x00, 0x00, scibjs,
+                    0x00, 0x00, gearLever,
                     0x00, 0x00, 0x00, 0x00, 0x00
                 };
                 channel.SendMessage(list);
