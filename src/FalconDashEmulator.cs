@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq.Expressions;
 using System.Threading;
 using System.Timers;
 using DevExpress.Mvvm;
@@ -341,7 +340,7 @@ namespace Solrotro.DashEmulator
             while (true)
             {
                 channel.SendMessage(list);
-                System.Threading.Thread.Sleep(50);
+                Thread.Sleep(50);
                 if (stopwatch.Elapsed.TotalMilliseconds > 450)
                 {
                     break;
@@ -372,7 +371,7 @@ namespace Solrotro.DashEmulator
                     rpm = msg.Data[10] << 8 | msg.Data[11];
                     // The raw value carries an offset of 57344 and 2 rpm per count. For example,
                     // raw 59844 gives (59844 - 57344) * 2 = 5000 rpm, shown as 5.0.
-                    KRpm = ((float)rpm - 57344) * 2f / 1000f;
+                    KRpm = (rpm - 57344) * 2f / 1000f;
 
                     break;
                 case 0x0207:
@@ -388,7 +387,7 @@ namespace Solrotro.DashEmulator
                         KRpm = ((float)rpm / 4) / 1000f;
                         // Equal to raw / 128, so raw 12800 gives 100 km/h, the same scale as when
                         // 0x15F frames are present.
-                        Vkph = ((float)speed * 1f / 512f) * 4f;
+                        Vkph = (speed / 512f) * 4f;
                     }
                     else
                     {
@@ -396,7 +395,7 @@ namespace Solrotro.DashEmulator
 
                         speed = msg.Data[7] << 8 | msg.Data[8];
                         // Equal to raw / 128, so raw 12800 gives 100 km/h.
-                        Vkph = ((float)speed * 1f / 512f) * 4f;
+                        Vkph = (speed / 512f) * 4f;
                     }
                     break;
             }
